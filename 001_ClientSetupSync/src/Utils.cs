@@ -103,6 +103,7 @@ namespace ClientSetupSync
 
         public static void DebugString(string msg)
         {
+            OutputDebugString(msg);
         }
 }
 }

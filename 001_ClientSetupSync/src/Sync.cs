@@ -464,7 +464,7 @@ namespace ClientSetupSync
         
         private static bool IsPathInFolder(string strFolder, string strFile)
         {
-            string strBase = Path.GetFullPath(strFolder).TrimEnd('\\') + "\\";
+            string strBase = Path.GetFullPath(strFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(strFile).StartsWith(strBase, StringComparison.OrdinalIgnoreCase);
         }
 

@@ -48,7 +48,7 @@ namespace Tests
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             server = Process.Start(psi);
-            server.OutputDataReceived += (sender, e) => { lock (requests) requests.Add(e.Data); };
+            server.OutputDataReceived += (sender, e) => { lock (requests) if (e.Data != null) requests.Add(e.Data); };
             server.BeginOutputReadLine();
             for (int i = 0; i < 100 && !Ping(port); i++)
             {
@@ -95,6 +95,12 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(strServer, "policies", PolicyId + ".json"),
                 "{\"header\":{\"version\":" + version + "},\"update\":{\"url\":\"http://upd/" + PolicyId + "\",\"days\":[1,2]}}");
+        }
+
+        string[] Requests()
+        {
+            lock (requests)
+                return requests.ToArray();
         }
 
         static void Sync(params string[] args)
@@ -148,11 +154,12 @@ namespace Tests
             Assert.Equal(lngModified, Reg("ClntPkgLastModified"));
             Assert.InRange(Convert.ToInt64(Reg("ClntPkgLastSyncRun")), Utils.GetNow() - 60, Utils.GetNow());
 
-            for (int i = 0; i < 50 && !requests.ToArray().Any(r => r != null && r.StartsWith("GET /k7biz/install/setup.exe")); i++)
+            // The stand-in logs each request before answering it; the setup download comes after the policies.
+            for (int i = 0; i < 50 && !Requests().Any(r => r.StartsWith("GET /k7biz/install/setup.exe")); i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.Single(requests.ToArray(), r => r != null && r.EndsWith("pid=10"));
+            Assert.Single(Requests(), r => r.EndsWith("pid=10"));
         }
 
         [Fact]

@@ -160,6 +160,12 @@ namespace Tests
                 Thread.Sleep(100);
             }
             Assert.Single(Requests(), r => r.EndsWith("pid=10"));
+
+            // With folders in the setup's place the copy to the install folder fails, and its error stays.
+            File.Delete(SetupFile());
+            Directory.CreateDirectory(Path.Combine(SetupFile(), "setup.exe"));
+            Sync();
+            AssertStatus(100, 107);
         }
 
         [Fact]
@@ -184,6 +190,13 @@ namespace Tests
             Assert.True(File.Exists(PackageFile("p1")));
             Assert.False(File.Exists(PackageFile("p2")));
             Assert.False(File.Exists(PackageFile("p3")));
+
+            // A policy that failed to download is fetched again once the server has it.
+            File.Delete(Path.Combine(strServer, "policies", "10.json"));
+            Sync();
+            WritePolicy("10", 3);
+            Sync();
+            Assert.Equal("3", Package("p1")["ver"].ToString());
         }
 
         [Fact]
@@ -192,6 +205,7 @@ namespace Tests
             Sync();
 
             File.Delete(Path.Combine(strServer, "setup.exe"));
+            WritePolicy("20", 8);
             Sync();
             AssertStatus(100, 102);
 

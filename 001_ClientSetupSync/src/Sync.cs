@@ -80,10 +80,11 @@ namespace ClientSetupSync
                 Directory.CreateDirectory(strLogFolder);
             }
             
-            StreamWriter sw = new StreamWriter(strLogFolder + "\\ClientSyncErr.log", true);
-
-            sw.WriteLine(DateTime.Now.ToString() + " - " + ex.Message + " - " + ex.Source + " - " + ex.StackTrace);
-            sw.Close();
+            using (StreamWriter sw = new StreamWriter(strLogFolder + "\\ClientSyncErr.log", true))
+            {
+                sw.WriteLine(DateTime.Now.ToString() + " - " + ex.Message + " - " + ex.Source + " - " + ex.StackTrace);
+                sw.Close();
+            }
             
             Utils.DebugString("ERROR. Check the log file: " + strLogFolder + "\\ClientSyncErr.log");
             SetClientPackageStatus(CLIENT_PACKAGE_STATUS_ERROR, ERROR_UNEXPECTED_ERROR);
@@ -150,6 +151,8 @@ namespace ClientSetupSync
                 case 6:
                     SetClientPackageStatus(CLIENT_PACKAGE_STATUS_ERROR, ERROR_CLIENT_SETUP_LOCAL_PATH_UNDEFINED);
                     break;
+                case -1: // GetFullPackageList has set the error
+                    break;
                 default:
                     bDownloadSetupFile = true;
                     break;
@@ -157,13 +160,16 @@ namespace ClientSetupSync
 
             if (bDownloadSetupFile)
             {
-                DownloadClientSetup(lngClientSetupFileSize);
+                if (!DownloadClientSetup(lngClientSetupFileSize))
+                {
+                    return;
+                }
                 SetClientPackageStatus(CLIENT_PACKAGE_STATUS_NEWPACKAGE_UPDATED, 0);
                 Utils.RegWrite(ADDON_REG_CLIENT_PACKAGE, "ClntPkgLastModified", lngSetupFileLastModified);
             }
         }
         
-        void DownloadClientSetup(long intRequiredFileSize)
+        bool DownloadClientSetup(long intRequiredFileSize)
         {
             string strInstallFolder;
             string strWorkInProgressFolder;
@@ -172,7 +178,7 @@ namespace ClientSetupSync
             if (gm_strProductDir == null || gm_strProductDir == "")
             {
                 SetClientPackageStatus(CLIENT_PACKAGE_STATUS_ERROR, ERROR_CLIENT_SETUP_LOCAL_PATH_UNDEFINED);
-                return;
+                return false;
             }
 
             strInstallFolder = gm_strProductDir +  @"\k7biz\install\";
@@ -221,6 +227,7 @@ namespace ClientSetupSync
                         File.Copy(strWorkInProgressFolder + strSetupFilename, strInstallFolder + strSetupFilename, true);
                         File.Delete(strWorkInProgressFolder + strSetupFilename);
                         Utils.DebugString("Copied to the Install folder");
+                        return true;
                     }
                     else
                     {
@@ -239,6 +246,7 @@ namespace ClientSetupSync
                 Exception lex = new Exception("Download Succeeds. Unable to move the file from working directory to install folder. " + ex.Message);
                 LogError(lex);
             }
+            return false;
         }
 
         bool PingMasterServer()
@@ -257,7 +265,7 @@ namespace ClientSetupSync
                     bRet = true;
                     break;
                 }
-                Thread.Sleep(5);
+                Thread.Sleep(5000);
             }
 
             if (!bRet && myHttpWebResponse != null)
@@ -326,6 +334,10 @@ namespace ClientSetupSync
             int retVal = 0;
 
             lngSetupFileLastModified = lngClientSetupFileSize = 0;
+            if (htData == null)
+            {
+                return -1;
+            }
             if (htData["sts"].ToString() != "1")
             {
                 retVal = 1;
@@ -335,6 +347,7 @@ namespace ClientSetupSync
             if (htData["stp_fnd"].ToString() == "0")
             {
                 retVal = 2;
+                return retVal;
             }
 
             if (gm_strProductDir == null || gm_strProductDir == "")
@@ -387,7 +400,7 @@ namespace ClientSetupSync
                 else if(htLocalPackages.Count > 0 && htLocalPackages.ContainsKey(strConPckId))
                 {
                     Hashtable htTemp = (Hashtable)JSON.JsonDecode(htLocalPackages[strConPckId].ToString());
-                    if (htTemp == null || htTemp["ver"].ToString() == htPack["plcy_ver"].ToString())
+                    if (htTemp != null && htTemp["ver"].ToString() == htPack["plcy_ver"].ToString())
                     {
                         strPolicyContent = htLocalPackages[strConPckId].ToString();
                         htPackagesToStore.Add(strConPckId, strPolicyContent);

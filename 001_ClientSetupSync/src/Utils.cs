@@ -16,7 +16,7 @@ namespace ClientSetupSync
         //UTC is in seconds
         public static DateTime GetDateTimeFromUTC(long UTC)
         {
-            TimeSpan localOffset = TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now);
+            TimeSpan localOffset = TimeZone.CurrentTimeZone.GetUtcOffset(Convert.ToDateTime("1970-Jan-01").AddSeconds(UTC));
             double doubleUtcOffset = localOffset.TotalSeconds;
             DateTime univDateTime = Convert.ToDateTime("1970-Jan-01");
             return univDateTime.AddSeconds(UTC + doubleUtcOffset);
@@ -24,16 +24,18 @@ namespace ClientSetupSync
 
         public static long GetUTCFromDateTime(DateTime dt)
         {
-            double utc = dt.Subtract(Convert.ToDateTime("1970-01-01")).TotalSeconds;
+            double utc = dt.ToUniversalTime().Subtract(Convert.ToDateTime("1970-01-01")).TotalSeconds;
             return (long)utc;
         }
 
         public static string RegRead(string SubKey, string KeyName)
         {
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(SubKey, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ExecuteKey);
-            if (reg == null)
-                return null;
-            return Convert.ToString(reg.GetValue(KeyName));
+            using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(SubKey, RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ExecuteKey))
+            {
+                if (reg == null)
+                    return null;
+                return Convert.ToString(reg.GetValue(KeyName));
+            }
         }
 
         public static void RegWrite(string KeyName, string ValueName, object Data)
@@ -61,10 +63,12 @@ namespace ClientSetupSync
 
         public static void RegDelete(string SubKey, string ValueName)
         {
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(SubKey, true);
-            if (reg == null)
-                return;
-            reg.DeleteValue(ValueName);
+            using (RegistryKey reg = Registry.LocalMachine.OpenSubKey(SubKey, true))
+            {
+                if (reg == null)
+                    return;
+                reg.DeleteValue(ValueName);
+            }
         }
 
         public static int GetNow()
@@ -86,7 +90,10 @@ namespace ClientSetupSync
                     myHttpWebRequest.ContentType = "application/x-www-form-urlencoded";
                     byte[] bytes = new ASCIIEncoding().GetBytes(PostParams);
                     myHttpWebRequest.ContentLength = bytes.Length;
-                    myHttpWebRequest.GetRequestStream().Write(bytes, 0, bytes.Length);
+                    using (Stream stream = myHttpWebRequest.GetRequestStream())
+                    {
+                        stream.Write(bytes, 0, bytes.Length);
+                    }
                 }
                 myHttpWebResponse = (HttpWebResponse)myHttpWebRequest.GetResponse();
             }

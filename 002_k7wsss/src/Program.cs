@@ -79,10 +79,11 @@ namespace k7ws_ss
 
             if (Directory.Exists(path1) == false) Directory.CreateDirectory(path1);
 
-            StreamWriter sw = new StreamWriter(path1 + @"\ErrLog.txt", true);
-            sw.WriteLine(DateTime.Now.ToString() + " " + ErrorMsg);
-            sw.Close();
-            sw.Dispose();
+            using (StreamWriter sw = new StreamWriter(path1 + @"\ErrLog.txt", true))
+            {
+                sw.WriteLine(DateTime.Now.ToString() + " " + ErrorMsg);
+                sw.Close();
+            }
         }
     }
 }

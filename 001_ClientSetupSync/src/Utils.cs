@@ -16,9 +16,9 @@ namespace ClientSetupSync
         //UTC is in seconds
         public static DateTime GetDateTimeFromUTC(long UTC)
         {
-            TimeSpan localOffset = TimeZone.CurrentTimeZone.GetUtcOffset(Convert.ToDateTime("1970-Jan-01").AddSeconds(UTC));
-            double doubleUtcOffset = localOffset.TotalSeconds;
             DateTime univDateTime = Convert.ToDateTime("1970-Jan-01");
+            TimeSpan localOffset = TimeZone.CurrentTimeZone.GetUtcOffset(univDateTime.AddSeconds(UTC));
+            double doubleUtcOffset = localOffset.TotalSeconds;
             return univDateTime.AddSeconds(UTC + doubleUtcOffset);
         }
 

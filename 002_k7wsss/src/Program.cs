@@ -11,7 +11,7 @@ namespace k7ws_ss
         {
             if (args.Length <= 0)
                 return;
-            if (args[0].ToString() != "stop")
+            if (args[0] != "stop")
                 return;
             StopK7Ws();
         }
@@ -72,14 +72,14 @@ namespace k7ws_ss
 
         static void LogError(string ErrorMsg)
         {
-            string path1 = RegRead(@"SOFTWARE\OBMENIA Computing\K7AddonServer", "DirProgramData");
-            // If the registry value or key is absent, path1 is null and the path becomes the
+            string logFolder = RegRead(@"SOFTWARE\OBMENIA Computing\K7AddonServer", "DirProgramData");
+            // If the registry value or key is absent, logFolder is null and the path becomes the
             // relative "\Logs".
-            path1 = path1 + @"\Logs";
+            logFolder = logFolder + @"\Logs";
 
-            if (Directory.Exists(path1) == false) Directory.CreateDirectory(path1);
+            if (Directory.Exists(logFolder) == false) Directory.CreateDirectory(logFolder);
 
-            using (StreamWriter sw = new StreamWriter(path1 + @"\ErrLog.txt", true))
+            using (StreamWriter sw = new StreamWriter(logFolder + @"\ErrLog.txt", true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " " + ErrorMsg);
                 sw.Close();

@@ -40,25 +40,25 @@ namespace ClientSetupSync
 
         public static void RegWrite(string KeyName, string ValueName, object Data)
         {
-            RegistryValueKind RKey;
+            RegistryValueKind valueKind;
             if (Data is string)
             {
-                RKey = Microsoft.Win32.RegistryValueKind.String;
+                valueKind = RegistryValueKind.String;
             }
             else if (Data is Int16 || Data is Int32)
             {
-                RKey = Microsoft.Win32.RegistryValueKind.DWord;
+                valueKind = RegistryValueKind.DWord;
             }
             else if (Data is Int64)
             {
-                RKey = Microsoft.Win32.RegistryValueKind.QWord;
+                valueKind = RegistryValueKind.QWord;
             }
             else
             {
-                RKey = Microsoft.Win32.RegistryValueKind.Unknown;
+                valueKind = RegistryValueKind.Unknown;
             }
 
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + KeyName, ValueName, Data, RKey);
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + KeyName, ValueName, Data, valueKind);
         }
 
         public static void RegDelete(string SubKey, string ValueName)

@@ -173,7 +173,6 @@ namespace ClientSetupSync
         {
             string strInstallFolder;
             string strWorkInProgressFolder;
-            string strSetupFilename = "";
 
             if (gm_strProductDir == null || gm_strProductDir == "")
             {
@@ -191,7 +190,6 @@ namespace ClientSetupSync
 
             WebClient client = new WebClient();
             Uri uri = new Uri("http://" + gm_strManagementServerAddress + "/k7biz/install/setup.exe");
-            strSetupFilename = SETUP_FILENAME;
             
             bool Downloaded = false;
             for (int i = 0; i < 3; i++)
@@ -199,7 +197,7 @@ namespace ClientSetupSync
                 try
                 {
                     Utils.DebugString("Downloading setup file");
-                    client.DownloadFile(uri, strWorkInProgressFolder + strSetupFilename);
+                    client.DownloadFile(uri, strWorkInProgressFolder + SETUP_FILENAME);
                     Downloaded = true;
                 }
                 catch (WebException ex)
@@ -218,14 +216,14 @@ namespace ClientSetupSync
             {
                 if (Downloaded)
                 {
-                    FileStream fs = File.OpenRead(strWorkInProgressFolder + strSetupFilename);
+                    FileStream fs = File.OpenRead(strWorkInProgressFolder + SETUP_FILENAME);
                     long lngSetupFileSize = fs.Length;
                     fs.Close();
                     fs.Dispose();
                     if (lngSetupFileSize == intRequiredFileSize)
                     {
-                        File.Copy(strWorkInProgressFolder + strSetupFilename, strInstallFolder + strSetupFilename, true);
-                        File.Delete(strWorkInProgressFolder + strSetupFilename);
+                        File.Copy(strWorkInProgressFolder + SETUP_FILENAME, strInstallFolder + SETUP_FILENAME, true);
+                        File.Delete(strWorkInProgressFolder + SETUP_FILENAME);
                         Utils.DebugString("Copied to the Install folder");
                         return true;
                     }
@@ -340,14 +338,12 @@ namespace ClientSetupSync
             }
             if (htData["sts"].ToString() != "1")
             {
-                retVal = 1;
-                return retVal;
+                return 1;
             }
 
             if (htData["stp_fnd"].ToString() == "0")
             {
-                retVal = 2;
-                return retVal;
+                return 2;
             }
 
             if (gm_strProductDir == null || gm_strProductDir == "")
@@ -358,12 +354,11 @@ namespace ClientSetupSync
             lngSetupFileLastModified = long.Parse(htData["mod_dt"].ToString());
             lngClientSetupFileSize = long.Parse(htData["size"].ToString());
 
-            string strSetupFilePath = "";
-            strSetupFilePath = gm_strProductDir + @"\k7biz\install\setup.exe";
+            string strSetupFilePath = gm_strProductDir + @"\k7biz\install\" + SETUP_FILENAME;
             if (File.Exists(strSetupFilePath))
             {
                 string strLocalmodifiedtime = Utils.RegRead(ADDON_REG_CLIENT_PACKAGE, "ClntPkgLastModified");
-                long lngLocalmodifiedtime = (strLocalmodifiedtime == null || strLocalmodifiedtime == "") ? 0 : long.Parse(strLocalmodifiedtime.Trim().ToUpper());
+                long lngLocalmodifiedtime = (strLocalmodifiedtime == null || strLocalmodifiedtime == "") ? 0 : long.Parse(strLocalmodifiedtime.Trim());
                 FileStream fs = File.OpenRead(strSetupFilePath);
                 long setupfileSize = fs.Length;
                 fs.Close();
@@ -504,7 +499,7 @@ namespace ClientSetupSync
         Hashtable GetLocalPackages()
         {
             Hashtable htLocalPackages = new Hashtable();
-            string[] strFiles = new string[1];
+            string[] strFiles;
 
             try
             {

@@ -371,8 +371,8 @@ namespace ClientSetupSync
             }
 
             ArrayList htPackages = (ArrayList)htData["pkgs"];
-            Hashtable htConsolePackge = new Hashtable();
-            htConsolePackge["pkgs"] = htPackages;
+            Hashtable htConsolePackage = new Hashtable();
+            htConsolePackage["pkgs"] = htPackages;
             Hashtable htPolicyContents = new Hashtable();
             Hashtable htPackagesToStore = new Hashtable();
             string strPolicyContent = "";
@@ -417,7 +417,7 @@ namespace ClientSetupSync
                     }
                 }
             }
-            if (StorePackageInfoInDisk(htLocalPackages, htPackagesToStore, htConsolePackge))
+            if (StorePackageInfoInDisk(htLocalPackages, htPackagesToStore, htConsolePackage))
             {
                 if (retVal != 0)
                 {
@@ -427,7 +427,7 @@ namespace ClientSetupSync
             return retVal;
         }
 
-        bool StorePackageInfoInDisk(Hashtable htLocalPackages, Hashtable htServerPackages, Hashtable htConsolePackge)
+        bool StorePackageInfoInDisk(Hashtable htLocalPackages, Hashtable htServerPackages, Hashtable htConsolePackage)
         {
             bool bRetVal = false;
             UTF8Encoding enc = new UTF8Encoding(false);
@@ -448,7 +448,7 @@ namespace ClientSetupSync
                 File.WriteAllText(strPkgFile, deEntry.Value.ToString(), enc);
             }
 
-            string strConPkgValue = JSON.JsonEncode(htConsolePackge);
+            string strConPkgValue = JSON.JsonEncode(htConsolePackage);
             File.WriteAllText(gm_strProgramDataFolder + @"\Packages\pkg.meta", strConPkgValue, enc);
 
             foreach (DictionaryEntry deLocal in htLocalPackages)

@@ -83,7 +83,6 @@ namespace ClientSetupSync
             using (StreamWriter sw = new StreamWriter(strLogFolder + "\\ClientSyncErr.log", true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " - " + ex.Message + " - " + ex.Source + " - " + ex.StackTrace);
-                sw.Close();
             }
             
             Utils.DebugString("ERROR. Check the log file: " + strLogFolder + "\\ClientSyncErr.log");

@@ -82,7 +82,6 @@ namespace k7ws_ss
             using (StreamWriter sw = new StreamWriter(logFolder + @"\ErrLog.txt", true))
             {
                 sw.WriteLine(DateTime.Now.ToString() + " " + ErrorMsg);
-                sw.Close();
             }
         }
     }
